@@ -14,7 +14,7 @@ namespace WinDHCP.Library
         private static extern int SendARP(uint destIp, uint srcIp, byte[] macAddress, ref uint macAddressLength);
 
         /// <summary>
-        /// Null when SendARP fails, which includes no device answering for the address.
+        /// Null when SendARP fails, as when no device answers.
         /// </summary>
         public PhysicalAddress ResolveAddress(IPAddress targetIp)
         {

@@ -8,37 +8,33 @@ using System.Net.NetworkInformation;
 namespace WinDHCP.Library
 {
     /// <summary>
-    /// An RFC 2131 message: the fixed fields, the magic cookie and the options. The sname and file
-    /// fields are always left zero.
+    /// An RFC 2131 message: the fields live in the 236 bytes before the magic cookie (hops, secs,
+    /// siaddr, sname and file are kept as they came, else zero), and the options follow it.
     /// </summary>
     public class DhcpMessage
     {
-        private const int CookieOffset = 236;
-        private const int OptionsOffset = 240;
         private static readonly byte[] MagicCookie = { 99, 130, 83, 99 };
+        private readonly byte[] _fields = new byte[236];
 
-        public DhcpOperation Operation { get; set; }
-        public HardwareType HardwareType { get; set; }
-        public byte HardwareAddressLength { get; set; }
-        public byte Hops { get; set; }
-        public uint SessionId { get; set; }
-        public ushort SecondsElapsed { get; set; }
-        public ushort Flags { get; set; }
-        public IPAddress ClientAddress { get; set; } = IPAddress.Any;
-        public IPAddress AssignedAddress { get; set; } = IPAddress.Any;
-        public IPAddress NextServerAddress { get; set; } = IPAddress.Any;
-        public IPAddress RelayAgentAddress { get; set; } = IPAddress.Any;
-        public byte[] ClientHardwareAddress { get; set; } = new byte[16];
-
-        /// <summary>
-        /// Option data without tag and length, written in the order added.
-        /// </summary>
-        public IDictionary<DhcpOption, byte[]> Options { get; } = new Dictionary<DhcpOption, byte[]>();
+        public DhcpOperation Operation { get => (DhcpOperation)_fields[0]; set => _fields[0] = (byte)value; }
+        public HardwareType HardwareType { get => (HardwareType)_fields[1]; set => _fields[1] = (byte)value; }
+        public byte HardwareAddressLength { get => _fields[2]; set => _fields[2] = value; }
+        public uint SessionId { get => BinaryPrimitives.ReadUInt32BigEndian(_fields.AsSpan(4)); set => BinaryPrimitives.WriteUInt32BigEndian(_fields.AsSpan(4), value); }
+        public ushort Flags { get => BinaryPrimitives.ReadUInt16BigEndian(_fields.AsSpan(10)); set => BinaryPrimitives.WriteUInt16BigEndian(_fields.AsSpan(10), value); }
+        public IPAddress ClientAddress { get => new IPAddress(_fields.AsSpan(12, 4)); set => value.GetAddressBytes().CopyTo(_fields, 12); }
+        public IPAddress AssignedAddress { get => new IPAddress(_fields.AsSpan(16, 4)); set => value.GetAddressBytes().CopyTo(_fields, 16); }
+        public IPAddress RelayAgentAddress { get => new IPAddress(_fields.AsSpan(24, 4)); set => value.GetAddressBytes().CopyTo(_fields, 24); }
+        public byte[] ClientHardwareAddress { get => _fields[28..44]; set => value.CopyTo(_fields, 28); }
 
         public PhysicalAddress ClientPhysicalAddress
         {
             get { return new PhysicalAddress(ClientHardwareAddress.Take(HardwareAddressLength).ToArray()); }
         }
+
+        /// <summary>
+        /// Option data without tag and length, written in the order added.
+        /// </summary>
+        public IDictionary<DhcpOption, byte[]> Options { get; } = new Dictionary<DhcpOption, byte[]>();
 
         public DhcpMessage()
         {
@@ -49,25 +45,12 @@ namespace WinDHCP.Library
         /// </summary>
         public DhcpMessage(byte[] data)
         {
-            if (data.Length < OptionsOffset || !data.AsSpan(CookieOffset, 4).SequenceEqual(MagicCookie))
+            if (data.Length < 240 || !data.AsSpan(236, 4).SequenceEqual(MagicCookie))
             {
                 throw new ArgumentException("Datagram is too short or has no DHCP magic cookie");
             }
-
-            Operation = (DhcpOperation)data[0];
-            HardwareType = (HardwareType)data[1];
-            HardwareAddressLength = data[2];
-            Hops = data[3];
-            SessionId = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(4));
-            SecondsElapsed = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(8));
-            Flags = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(10));
-            ClientAddress = new IPAddress(data.AsSpan(12, 4));
-            AssignedAddress = new IPAddress(data.AsSpan(16, 4));
-            NextServerAddress = new IPAddress(data.AsSpan(20, 4));
-            RelayAgentAddress = new IPAddress(data.AsSpan(24, 4));
-            ClientHardwareAddress = data.AsSpan(28, 16).ToArray();
-
-            int i = OptionsOffset;
+            _fields = data[..236];
+            int i = 240;
             while (i < data.Length && data[i] != (byte)DhcpOption.End)
             {
                 if (data[i] == (byte)DhcpOption.Pad)
@@ -82,31 +65,9 @@ namespace WinDHCP.Library
 
         public byte[] ToArray()
         {
-            byte[] data = new byte[OptionsOffset + Options.Values.Sum(value => value.Length + 2) + 1];
-            data[0] = (byte)Operation;
-            data[1] = (byte)HardwareType;
-            data[2] = HardwareAddressLength;
-            data[3] = Hops;
-            BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(4), SessionId);
-            BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(8), SecondsElapsed);
-            BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(10), Flags);
-            ClientAddress.GetAddressBytes().CopyTo(data, 12);
-            AssignedAddress.GetAddressBytes().CopyTo(data, 16);
-            NextServerAddress.GetAddressBytes().CopyTo(data, 20);
-            RelayAgentAddress.GetAddressBytes().CopyTo(data, 24);
-            ClientHardwareAddress.CopyTo(data, 28);
-            MagicCookie.CopyTo(data, CookieOffset);
-
-            int i = OptionsOffset;
-            foreach (KeyValuePair<DhcpOption, byte[]> option in Options)
-            {
-                data[i] = (byte)option.Key;
-                data[i + 1] = (byte)option.Value.Length;
-                option.Value.CopyTo(data, i + 2);
-                i += 2 + option.Value.Length;
-            }
-            data[i] = (byte)DhcpOption.End;
-            return data;
+            return _fields.Concat(MagicCookie)
+                    .Concat(Options.SelectMany(option => option.Value.Prepend((byte)option.Value.Length).Prepend((byte)option.Key)))
+                    .Append((byte)DhcpOption.End).ToArray();
         }
     }
 }

@@ -88,15 +88,14 @@ namespace WinDHCP.Library
             lock (_sync)
             {
                 _settings = settings;
-                _provider = new IpAddressProvider(
-                        new RandomIpGenerator(settings.StartAddress, settings.EndAddress), new ArpService());
+                _provider = new IpAddressProvider(new RandomIpGenerator(settings.StartAddress, settings.EndAddress), new ArpService());
                 ResetPool();
             }
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
             _socket.Bind(new IPEndPoint(IPAddress.Any, 67));
             IsRunning = true;
-            _thread = new Thread(Listen) { IsBackground = true, Name = "DhcpServer" };
+            _thread = new Thread(Listen) { IsBackground = true };
             _thread.Start();
             _log.InfoFormat("DHCP server {0} started", settings.ServerAddress);
         }
@@ -112,12 +111,15 @@ namespace WinDHCP.Library
         private void Listen()
         {
             byte[] buffer = new byte[4096];
-            EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
             while (IsRunning)
             {
                 try
                 {
-                    HandleMessage(new DhcpMessage(buffer[.._socket.ReceiveFrom(buffer, ref remote)]));
+                    DhcpMessage message = new DhcpMessage(buffer[.._socket.Receive(buffer)]);
+                    lock (_sync)
+                    {
+                        HandleMessage(message);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -125,7 +127,7 @@ namespace WinDHCP.Library
                     {
                         break;
                     }
-                    _log.Error("Failed to handle a datagram from " + remote, ex);
+                    _log.Error("Failed to handle a datagram", ex);
                     DhcpExceptionOccured?.Invoke(ex);
                 }
             }
@@ -139,43 +141,39 @@ namespace WinDHCP.Library
             {
                 return;
             }
-            lock (_sync)
+            RemoveLeases((ip, lease) => lease.Expires <= DateTime.Now);
+            switch ((DhcpMessageType)type[0])
             {
-                RemoveLeases((ip, lease) => lease.Expires <= DateTime.Now);
-                switch ((DhcpMessageType)type[0])
-                {
-                    case DhcpMessageType.Discover:
-                        IPAddress offer = _reservations.GetValueOrDefault(mac) ??
-                                _leases.FirstOrDefault(lease => lease.Value.Mac.Equals(mac)).Key ??
-                                _provider.GetNextAvailable();
-                        if (offer != null)
-                        {
-                            SendReply(message, DhcpMessageType.Offer, offer);
-                        }
+                case DhcpMessageType.Discover:
+                    IPAddress offer = _reservations.GetValueOrDefault(mac) ??
+                            _leases.FirstOrDefault(lease => lease.Value.Mac.Equals(mac)).Key ?? _provider.GetNextAvailable();
+                    if (offer != null)
+                    {
+                        SendReply(message, DhcpMessageType.Offer, offer);
+                    }
+                    break;
+                case DhcpMessageType.Request:
+                    if (message.Options.TryGetValue(DhcpOption.DhcpAddress, out byte[] server) &&
+                            !_settings.ServerAddress.Equals(new IPAddress(server)))
+                    {
                         break;
-                    case DhcpMessageType.Request:
-                        if (message.Options.TryGetValue(DhcpOption.DhcpAddress, out byte[] server) &&
-                                !_settings.ServerAddress.Equals(new IPAddress(server)))
-                        {
-                            break;
-                        }
-                        IPAddress requested = message.Options.TryGetValue(DhcpOption.AddressRequest, out byte[] address)
-                                ? new IPAddress(address) : message.ClientAddress;
-                        if (!CanAssign(mac, requested))
-                        {
-                            SendReply(message, DhcpMessageType.Nak, IPAddress.Any);
-                            break;
-                        }
-                        _leases[requested] = new Lease(mac, DateTime.Now + _settings.LeaseTime);
-                        RemoveLeases((ip, lease) => lease.Mac.Equals(mac) && !ip.Equals(requested));
-                        AddressAssigned?.Invoke(mac, requested);
-                        SendReply(message, DhcpMessageType.Ack, requested);
+                    }
+                    IPAddress requested = message.Options.TryGetValue(DhcpOption.AddressRequest, out byte[] address)
+                            ? new IPAddress(address) : message.ClientAddress;
+                    if (!CanAssign(mac, requested))
+                    {
+                        SendReply(message, DhcpMessageType.Nak, IPAddress.Any);
                         break;
-                    case DhcpMessageType.Release:
-                    case DhcpMessageType.Decline:
-                        RemoveLeases((ip, lease) => lease.Mac.Equals(mac));
-                        break;
-                }
+                    }
+                    _leases[requested] = new Lease(mac, DateTime.Now + _settings.LeaseTime);
+                    RemoveLeases((ip, lease) => lease.Mac.Equals(mac) && !ip.Equals(requested));
+                    AddressAssigned?.Invoke(mac, requested);
+                    SendReply(message, DhcpMessageType.Ack, requested);
+                    break;
+                case DhcpMessageType.Release:
+                case DhcpMessageType.Decline:
+                    RemoveLeases((ip, lease) => lease.Mac.Equals(mac));
+                    break;
             }
         }
 
@@ -186,11 +184,9 @@ namespace WinDHCP.Library
         {
             long value = IPAddressUtils.ToInt64(ip);
             return ip.Equals(_reservations.GetValueOrDefault(mac)) ||
-                   (value >= IPAddressUtils.ToInt64(_settings.StartAddress) &&
-                    value <= IPAddressUtils.ToInt64(_settings.EndAddress) &&
+                   (value >= IPAddressUtils.ToInt64(_settings.StartAddress) && value <= IPAddressUtils.ToInt64(_settings.EndAddress) &&
                     !ip.Equals(_settings.ServerAddress) && !_reservations.ContainsValue(ip) &&
-                    !(_leases.TryGetValue(ip, out Lease lease) && !lease.Mac.Equals(mac)) &&
-                    _provider.Renew(ip, mac));
+                    !(_leases.TryGetValue(ip, out Lease lease) && !lease.Mac.Equals(mac)) && _provider.Renew(ip, mac));
         }
 
         private void RemoveLeases(Func<IPAddress, Lease, bool> ended)
@@ -205,18 +201,14 @@ namespace WinDHCP.Library
 
         /// <summary>
         /// The provider can only forget all its addresses, so after one is freed the server's own,
-        /// the reserved and the leased addresses are marked in use again.
+        /// the reserved and the leased ones are marked in use again.
         /// </summary>
         private void ResetPool()
         {
-            if (_provider == null)
+            _provider?.Clear();
+            foreach (IPAddress ip in _reservations.Values.Concat(_leases.Keys).Append(_settings?.ServerAddress))
             {
-                return;
-            }
-            _provider.Clear();
-            foreach (IPAddress ip in _reservations.Values.Concat(_leases.Keys).Append(_settings.ServerAddress))
-            {
-                _provider.Add(ip);
+                _provider?.Add(ip);
             }
         }
 

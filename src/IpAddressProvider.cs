@@ -4,9 +4,6 @@ using System.Net.NetworkInformation;
 
 namespace WinDHCP.Library
 {
-    /// <summary>
-    /// Draws pool addresses, skipping those marked in use and those a device already holds.
-    /// </summary>
     class IpAddressProvider : IIpAddressProvider
     {
         private const int MaxDraws = 1000;
@@ -32,7 +29,7 @@ namespace WinDHCP.Library
         }
 
         /// <summary>
-        /// True, and the address is marked in use, unless a device other than targetMac holds it.
+        /// True, and the address marked in use, unless a device other than targetMac holds it.
         /// </summary>
         public bool Renew(IPAddress item, PhysicalAddress targetMac)
         {

@@ -1,7 +1,6 @@
 /*
- * Stand-in for Windows' IP Helper API (iphlpapi.dll) on Linux, built as iphlpapi.dll.so by
- * iphlpapi.targets. Only SendARP: one UDP datagram makes the kernel resolve the address, and the
- * answer is read from the kernel's neighbour table.
+ * Stand-in for Windows' IP Helper API (iphlpapi.dll) on Linux: only SendARP. One UDP datagram
+ * makes the kernel resolve the address; the answer is read from its neighbour table.
  */
 #include <arpa/inet.h>
 #include <stdio.h>
@@ -9,7 +8,7 @@
 
 #define ERROR_BAD_NET_NAME 67
 
-/* 1 when /proc/net/arp has a complete entry for ip; its hardware address goes to mac. */
+/* 1 when /proc/net/arp has a complete entry for ip, whose hardware address goes to mac. */
 static int find_neighbour(unsigned int ip, unsigned char *mac)
 {
     char line[256], address[64];

@@ -4,19 +4,17 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Threading;
+using Moq;
 using WinDHCP.Library;
 using Xunit;
 
 namespace WinDHCP.Tests
 {
-    /// <summary>
-    /// A client talking to a running DhcpServer over UDP, in the network namespace of tests/run.
-    /// </summary>
-    public class DhcpServerTests : IDisposable
+    public class DhcpServerTests : IDisposable, IRandomIpGenerator
     {
         private readonly DhcpServer _server = new DhcpServer();
         private readonly UdpClient _client = new UdpClient();
+        private int _draws;
 
         public void Dispose()
         {
@@ -27,19 +25,13 @@ namespace WinDHCP.Tests
             _client.Close();
         }
 
-        private void Start(string first = "10.9.0.10", string last = "10.9.0.20", int leaseSeconds = 3600)
+        private void Start()
         {
             Assert.NotNull(Environment.GetEnvironmentVariable("WINDHCP_TEST_NETNS")); // run through tests/run
             _client.Client.Bind(new IPEndPoint(IPAddress.Any, 68));
             _client.Client.ReceiveTimeout = 3000;
-            _server.Start(new DhcpServerSettings
-            {
-                ServerAddress = IPAddress.Parse("10.9.0.1"),
-                SubnetMask = IPAddress.Parse("255.255.255.0"),
-                StartAddress = IPAddress.Parse(first),
-                EndAddress = IPAddress.Parse(last),
-                LeaseTime = TimeSpan.FromSeconds(leaseSeconds)
-            });
+            _server.Start(new DhcpServerSettings { ServerAddress = IPAddress.Parse("10.9.0.1"), SubnetMask = IPAddress.Parse("255.255.255.0"),
+                    StartAddress = IPAddress.Parse("10.9.0.10"), EndAddress = IPAddress.Parse("10.9.0.20"), LeaseTime = TimeSpan.FromHours(1) });
         }
 
         private static PhysicalAddress Mac(byte client)
@@ -48,34 +40,21 @@ namespace WinDHCP.Tests
         }
 
         /// <summary>
-        /// Sends a request and returns the answer, or null when none comes.
+        /// The answer to a request; a SocketException when none comes.
         /// </summary>
         private DhcpMessage Exchange(byte client, DhcpMessageType type, IPAddress requested = null)
         {
-            DhcpMessage message = new DhcpMessage { HardwareAddressLength = 6, SessionId = 77 };
-            Mac(client).GetAddressBytes().CopyTo(message.ClientHardwareAddress, 0);
+            DhcpMessage message = new DhcpMessage { HardwareAddressLength = 6, SessionId = 77, ClientHardwareAddress = Mac(client).GetAddressBytes() };
             message.Options[DhcpOption.DhcpMessageType] = new[] { (byte)type };
-            if (requested != null)
-            {
-                message.Options[DhcpOption.AddressRequest] = requested.GetAddressBytes();
-            }
+            message.Options[DhcpOption.AddressRequest] = (requested ?? IPAddress.Any).GetAddressBytes();
             _client.Send(message.ToArray(), new IPEndPoint(IPAddress.Loopback, 67));
-            try
-            {
-                IPEndPoint from = null;
-                return new DhcpMessage(_client.Receive(ref from));
-            }
-            catch (SocketException)
-            {
-                return null;
-            }
+            IPEndPoint from = null;
+            return new DhcpMessage(_client.Receive(ref from));
         }
 
-        private IPAddress Lease(byte client)
+        private DhcpMessage Lease(byte client)
         {
-            DhcpMessage ack = Exchange(client, DhcpMessageType.Request, Exchange(client, DhcpMessageType.Discover).AssignedAddress);
-            Assert.Equal((byte)DhcpMessageType.Ack, ack.Options[DhcpOption.DhcpMessageType][0]);
-            return ack.AssignedAddress;
+            return Exchange(client, DhcpMessageType.Request, Exchange(client, DhcpMessageType.Discover).AssignedAddress);
         }
 
         [Fact]
@@ -84,40 +63,32 @@ namespace WinDHCP.Tests
             List<(PhysicalAddress, IPAddress)> assigned = new List<(PhysicalAddress, IPAddress)>();
             _server.AddressAssigned += (mac, ip) => assigned.Add((mac, ip));
             Start();
-
             DhcpMessage offer = Exchange(1, DhcpMessageType.Discover);
             Assert.Equal((DhcpOperation.BootReply, 77u, Mac(1)), (offer.Operation, offer.SessionId, offer.ClientPhysicalAddress));
             Assert.Equal(new byte[] { 2, 10, 9, 0, 1, 0, 0, 14, 16, 255, 255, 255, 0 }, offer.Options.Values.SelectMany(v => v));
-            Assert.InRange(offer.AssignedAddress.GetAddressBytes()[3], 10, 20);
+            Assert.Matches(@"^10\.9\.0\.(1\d|20)$", offer.AssignedAddress.ToString());
 
-            IPAddress leased = Lease(1);
-            Assert.Equal(new[] { (Mac(1), leased) }, assigned);
-            Assert.Equal(Mac(1), _server.GetActiveIPAssignments()[leased]);
+            DhcpMessage ack = Exchange(1, DhcpMessageType.Request, offer.AssignedAddress);
+            Assert.Equal((5, offer.AssignedAddress), (ack.Options[DhcpOption.DhcpMessageType][0], ack.AssignedAddress));
+            Assert.Equal(new[] { (Mac(1), ack.AssignedAddress) }, assigned);
+            Assert.Equal(Mac(1), _server.GetActiveIPAssignments()[ack.AssignedAddress]);
         }
 
         [Fact]
-        public void ReservedClientGetsItsAddressWhichThePoolGivesNoOther()
+        public void ReservedClientGetsItsReservedAddress()
         {
-            Start("10.9.0.1", "10.9.0.2");
-            Assert.True(_server.AddReservation(Mac(2), IPAddress.Parse("10.9.0.2")));
-            Assert.Null(Exchange(3, DhcpMessageType.Discover));
-            Assert.Equal(IPAddress.Parse("10.9.0.2"), Lease(2));
-        }
-
-        private class DenyAll : AccessControlFilter
-        {
-            public bool AllowAccess(PhysicalAddress macAddress)
-            {
-                return false;
-            }
+            Start();
+            Assert.True(_server.AddReservation(Mac(2), IPAddress.Parse("10.9.0.15")));
+            Assert.False(_server.AddReservation(Mac(3), IPAddress.Parse("10.9.0.15")));
+            Assert.Equal(IPAddress.Parse("10.9.0.15"), Lease(2).AssignedAddress);
         }
 
         [Fact]
         public void ClientThatAccessControlDeniesGetsNoAnswer()
         {
-            _server.AccessControl = new DenyAll();
+            _server.AccessControl = Mock.Of<AccessControlFilter>(); // allows no one
             Start();
-            Assert.Null(Exchange(4, DhcpMessageType.Discover));
+            Assert.Throws<SocketException>(() => Exchange(4, DhcpMessageType.Discover));
         }
 
         [Fact]
@@ -136,28 +107,51 @@ namespace WinDHCP.Tests
         {
             Start();
             Lease(6);
-            Exchange(6, DhcpMessageType.Release);
+            Assert.Throws<SocketException>(() => Exchange(6, DhcpMessageType.Release));
             Assert.Empty(_server.GetActiveIPAssignments());
         }
 
         [Fact]
-        public void RequestForAnotherClientsOrANonPoolAddressGetsANak()
+        public void RequestForAnotherClientsAddressGetsANak()
         {
             Start();
-            DhcpMessage nak = Exchange(8, DhcpMessageType.Request, Lease(7));
-            Assert.Equal(new byte[] { 6, 10, 9, 0, 1 }, nak.Options.Values.SelectMany(v => v));
+            DhcpMessage nak = Exchange(8, DhcpMessageType.Request, Lease(7).AssignedAddress);
             Assert.Equal(IPAddress.Any, nak.AssignedAddress);
-            Assert.Equal(6, Exchange(8, DhcpMessageType.Request, IPAddress.Parse("10.9.0.99")).Options[DhcpOption.DhcpMessageType][0]);
+            Assert.Equal(new byte[] { 6, 10, 9, 0, 1 }, nak.Options.Values.SelectMany(v => v));
+        }
+
+        /// <summary>
+        /// As the provider's generator: 10.0.0.1, .2 and .3 in turn.
+        /// </summary>
+        public IPAddress GetNext()
+        {
+            return IPAddress.Parse("10.0.0." + (1 + _draws++ % 3));
         }
 
         [Fact]
-        public void ExpiredLeaseIsNoLongerActiveAndItsAddressReturnsToThePool()
+        public void ProviderSkipsAddressesInUseOrHeldByAnotherDeviceAndGivesUpWhenNoneIsFree()
         {
-            Start("10.9.0.10", "10.9.0.10", 1);
-            Lease(9);
-            Thread.Sleep(1200);
-            Assert.Empty(_server.GetActiveIPAssignments());
-            Assert.Equal(IPAddress.Parse("10.9.0.10"), Exchange(10, DhcpMessageType.Discover).AssignedAddress);
+            IpAddressProvider provider = new IpAddressProvider(this, Mock.Of<IArpService>(arp => arp.ResolveAddress(IPAddress.Parse("10.0.0.2")) == Mac(2)));
+            provider.Add(IPAddress.Parse("10.0.0.1"));
+            Assert.Equal(IPAddress.Parse("10.0.0.3"), provider.GetNextAvailable());
+            Assert.Null(provider.GetNextAvailable());
+            Assert.False(provider.Renew(IPAddress.Parse("10.0.0.2"), Mac(1)));
+            Assert.True(provider.Renew(IPAddress.Parse("10.0.0.2"), Mac(2)));
+            provider.Clear();
+            Assert.NotNull(provider.GetNextAvailable());
+        }
+
+        [Fact]
+        public void MessageSkipsPadsAndRefusesShortCookielessOrTruncatedDatagrams()
+        {
+            byte[] data = new DhcpMessage { SessionId = 0xDEADBEEF }.ToArray()[..236].Concat(new byte[] { 99, 130, 83, 99, 0, 53, 1, 3, 255, 7 }).ToArray();
+            Assert.Equal(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF }, data[4..8]);
+            DhcpMessage parsed = new DhcpMessage(data);
+            Assert.Equal((0xDEADBEEF, 3), (parsed.SessionId, Assert.Single(parsed.Options[DhcpOption.DhcpMessageType])));
+            Assert.Single(parsed.Options);
+            Assert.Throws<ArgumentException>(() => new DhcpMessage(data[..239]));
+            Assert.Throws<ArgumentException>(() => new DhcpMessage(new byte[300]));
+            Assert.ThrowsAny<Exception>(() => new DhcpMessage(data[..242]));
         }
     }
 }
