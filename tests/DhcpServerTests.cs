@@ -107,6 +107,7 @@ namespace WinDHCP.Tests
         {
             Start();
             Lease(6);
+            Assert.NotEmpty(_server.GetActiveIPAssignments());
             Assert.Throws<SocketException>(() => Exchange(6, DhcpMessageType.Release));
             Assert.Empty(_server.GetActiveIPAssignments());
         }
