@@ -154,9 +154,9 @@ namespace WinDHCP.Library
         private static ManagementObject GetManagementObjectForNetworkInterface(NetworkInterface networkInterface)
         {
             //all the IP configurations on the machine
-            ManagementClass ipConfigurations =
+            using ManagementClass ipConfigurations =
                     new ManagementClass("Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection networkAdapters = ipConfigurations.GetInstances();
+            using ManagementObjectCollection networkAdapters = ipConfigurations.GetInstances();
 
             ManagementObject adapter = null;
             foreach (ManagementObject networkAdapter in networkAdapters) {
@@ -166,6 +166,7 @@ namespace WinDHCP.Library
                     adapter = networkAdapter;
                     break;
                 }
+                networkAdapter.Dispose();
             }
             return adapter;
         }

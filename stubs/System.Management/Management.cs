@@ -2,6 +2,7 @@
 // Adapter configurations are read from this machine's adapters, EnableStatic changes only this
 // stand-in's store, and media connect events come from the adapters' OperationalStatus.
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -11,7 +12,7 @@ namespace System.Management
 {
     public record PropertyData(object Value);
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : Component
     {
         public Dictionary<string, PropertyData> Properties { get; } = new Dictionary<string, PropertyData>();
 
@@ -38,12 +39,19 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public record ManagementClass(string Path)
+    public record ManagementClass(string Path) : IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         internal static readonly Dictionary<string, ManagementBaseObject> Configured = new Dictionary<string, ManagementBaseObject>();
 
         /// <summary>
