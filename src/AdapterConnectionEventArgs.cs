@@ -8,7 +8,6 @@ namespace WinDHCP.Library
     public sealed class AdapterConnectionEventArgs : EventArgs
     {
         public NetworkInterface Interface { get; private set; }
-        private NetworkInterface networkInterface;
 
         /// <summary>
         /// The event's InstanceName must exactly equal an adapter's Description (case-sensitive).
@@ -17,8 +16,7 @@ namespace WinDHCP.Library
         internal AdapterConnectionEventArgs(EventArrivedEventArgs e)
         {
             string description = (string)e.NewEvent.Properties["InstanceName"].Value;
-            networkInterface = NetworkInterface.GetAllNetworkInterfaces().Where(nic => nic.Description.Equals(description)).First();
-            Interface = networkInterface;
+            Interface = NetworkInterface.GetAllNetworkInterfaces().Where(nic => nic.Description.Equals(description)).First();
         }
     }
 }
