@@ -66,7 +66,7 @@ namespace WinDHCP.Library
 
 
             return manuallyAssignedv4Address ?? dhcpAssignedv4Address ?? llv4address ??
-                   randv4address ?? null;
+                   randv4address;
         }
 
         /// <summary>
@@ -182,8 +182,8 @@ namespace WinDHCP.Library
 
             // WMI gives the MAC colon-separated, while PhysicalAddress.Parse expects dashes, e.g.
             // 00:1A:2B:3C:4D:5E becomes 00-1A-2B-3C-4D-5E.
-            string trimmedPhysicalAddress = physicalAddress.Replace(':', '-');
-            return PhysicalAddress.Parse(trimmedPhysicalAddress);
+            string dashedPhysicalAddress = physicalAddress.Replace(':', '-');
+            return PhysicalAddress.Parse(dashedPhysicalAddress);
         }
     }
 }
