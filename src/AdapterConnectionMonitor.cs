@@ -34,10 +34,8 @@ namespace WinDHCP.Library
 
         public delegate void ConnectionHandler(object sender, AdapterConnectionEventArgs e);
 
-#pragma warning disable
         public event ConnectionHandler Connection;
         public event DisconnectionHandler Disconnection;
-#pragma warning restore
 
         public delegate void DisconnectionHandler(object sender, AdapterConnectionEventArgs e);
 
