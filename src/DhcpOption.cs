@@ -16,12 +16,12 @@ namespace WinDHCP.Library
         Hostname = 12,
         DomainNameSuffix = 15,
         AddressRequest = 50,
-        AddressTime = 51, //offference of how long IP will be leased for. units in seconds.
+        AddressTime = 51, //offer of how long IP will be leased for. units in seconds.
         DhcpMessageType = 53,
         DhcpAddress = 54, //identify server
         ParameterList = 55,
         DhcpMessage = 56,
-        DhcpMaxMessageSize = 57, //maximum size of dhcp reply message client is wiling to receive
+        DhcpMaxMessageSize = 57, //maximum size of dhcp reply message client is willing to receive
         ClassId = 60,
         ClientId = 61,
         AutoConfig = 116,
