@@ -3,6 +3,7 @@
  * makes the kernel resolve the address; the answer is read from its neighbour table.
  */
 #include <arpa/inet.h>
+#include <net/if_arp.h>
 #include <stdio.h>
 #include <unistd.h>
 
@@ -20,7 +21,7 @@ static int find_neighbour(unsigned int ip, unsigned char *mac)
     while (table != NULL && !found && fgets(line, sizeof line, table) != NULL)
         found = sscanf(line, "%63s %*s %x %hhx:%hhx:%hhx:%hhx:%hhx:%hhx", address, &flags,
                        &mac[0], &mac[1], &mac[2], &mac[3], &mac[4], &mac[5]) == 8 &&
-                (flags & 2) && inet_aton(address, &entry) && entry.s_addr == ip;
+                (flags & ATF_COM) && inet_aton(address, &entry) && entry.s_addr == ip;
     if (table != NULL)
         fclose(table);
     return found;

@@ -69,7 +69,7 @@ namespace WinDHCP.Tests
             Assert.Matches(@"^10\.9\.0\.(1\d|20)$", offer.AssignedAddress.ToString());
 
             DhcpMessage ack = Exchange(1, DhcpMessageType.Request, offer.AssignedAddress);
-            Assert.Equal((5, offer.AssignedAddress), (ack.Options[DhcpOption.DhcpMessageType][0], ack.AssignedAddress));
+            Assert.Equal(((byte)DhcpMessageType.Ack, offer.AssignedAddress), (ack.Options[DhcpOption.DhcpMessageType][0], ack.AssignedAddress));
             Assert.Equal(new[] { (Mac(1), ack.AssignedAddress) }, assigned);
             Assert.Equal(Mac(1), _server.GetActiveIPAssignments()[ack.AssignedAddress]);
         }
